@@ -283,7 +283,7 @@ namespace DevExpress.Xpf.Controls.Internal {
             if(path == null || !path.Any())
                 return null;
 
-            var parentNode = RootNode;
+            BreadcrumbNode parentNode = RootNode;
             foreach(var pathItem in path) {
                 // Matching ignores case; with duplicate texts the first child wins.
                 var children = parentNode.ChildNodes.Where(node => CompareString(node.Text, pathItem)).ToArray();

@@ -5,6 +5,15 @@ namespace DevExpress.Xpf.Controls.Internal {
     using System.Linq;
     using DevExpress.Mvvm.Native;
 
+    public interface IBreadcrumbDataProvider {
+        IEnumerable<object> OriginSource { get; set; }
+        IEnumerable<object> Roots { get; }
+        void RefreshData();
+        IEnumerable<object> FindPath(object item);
+        IEnumerable<object> GetChildren(object item);
+        void Destroy();
+    }
+
     public abstract class BreadcrumbBaseDataProvider : IBreadcrumbDataProvider {
         public BreadcrumbBaseDataProvider(BreadcrumbDataController controller) {
             Controller = controller;
@@ -237,6 +246,71 @@ namespace DevExpress.Xpf.Controls.Internal {
 
         List<object> GetChildrenList(object item) {
             return ChildrenMap.GetValueOrDefault(item) ?? new List<object>();
+        }
+    }
+
+    /// <summary>
+    /// Builds the tree from the source's items as roots and the children that the accessor reads.
+    /// </summary>
+    public class BreadcrumbHierarchyDataProvider : BreadcrumbBaseDataProvider {
+        string ParentMember {
+            get;
+        }
+
+        HierarchyChildrenAccessor ChildrenAccessor {
+            get;
+        }
+
+        public override IEnumerable<object> Roots {
+            get { return OriginSource; }
+        }
+
+        public BreadcrumbHierarchyDataProvider(BreadcrumbDataController controller, string parentMember, HierarchyChildrenAccessor childrenAccessor) : base(controller) {
+            ParentMember = parentMember;
+            ChildrenAccessor = childrenAccessor;
+            OriginSource = controller.Source;
+        }
+
+        protected override void OnOriginListChangedOverride() {
+            Controller.RefreshData();
+        }
+
+        public override IEnumerable<object> FindPath(object item) {
+            // Climbing the parent member is cheaper than walking the whole tree from the roots.
+            return ParentMember != null ? FindPathByParent(item) : FindPath(Roots, item);
+        }
+
+        IEnumerable<object> FindPathByParent(object item) {
+            var path = new List<object>();
+            for(var node = item; node != null; node = PropertyDescriptorHelper.TryGetMemberValue(node, ParentMember).GetValueOrDefault(null)) {
+                path.Insert(0, node);
+                if(Roots.Contains(node))
+                    return path;
+            }
+            return null;
+        }
+
+        IEnumerable<object> FindPath(IEnumerable<object> items, object item) {
+            foreach(var child in items) {
+                if(Equals(child, item))
+                    return new[] { child };
+                var path = FindPath(GetChildren(child), item);
+                if(path != null)
+                    return new[] { child }.Concat(path);
+            }
+            return null;
+        }
+
+        public override IEnumerable<object> GetChildren(object item) {
+            return ChildrenAccessor(item);
+        }
+    }
+
+    /// <summary>
+    /// Shows the source's items as roots with no children.
+    /// </summary>
+    public class BreadcrumbPlainListDataProvider : BreadcrumbHierarchyDataProvider {
+        public BreadcrumbPlainListDataProvider(BreadcrumbDataController controller) : base(controller, null, item => EmptyArray<object>.Instance) {
         }
     }
 }
