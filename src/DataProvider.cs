@@ -210,7 +210,7 @@ namespace DevExpress.Xpf.Controls.Internal {
                     viewedElements.Add(item);
 
                 var parent = getParent(item);
-                if(parent != null && !viewedElements.Contains(item))
+                if(parent != null && !viewedElements.Contains(parent))
                     stack.Push(parent);
 
                 getChildren(item).Where(x => !viewedElements.Contains(x)).ForEach(stack.Push);
