@@ -2,6 +2,7 @@ namespace DevExpress.Xpf.Controls.Internal {
     using System;
     using System.Collections;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Windows.Media;
     using DevExpress.Mvvm.Native;
     using DevExpress.Xpf.Editors;
@@ -37,7 +38,7 @@ namespace DevExpress.Xpf.Controls.Internal {
                 return new HierarchyChildrenAccessor((item) => dataAdapter.ChildSelector.SelectChildren(item) ?? EmptyArray<object>.Instance);
             if(dataAdapter.ChildMember != null) {
                 return new HierarchyChildrenAccessor((item) => {
-                    var children = GetMemberValue(item, dataAdapter.ChildMember, value => value as IEnumerable<object>);
+                    var children = GetMemberValue(item, dataAdapter.ChildMember, value => (value as IEnumerable)?.Cast<object>());
                     return children ?? EmptyArray<object>.Instance;
                 });
             }

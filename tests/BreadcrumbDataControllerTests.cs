@@ -118,6 +118,8 @@ namespace DevExpress.Xpf.Controls.Internal.Tests {
             Assert.Equal("item A", a.Text);
             adapter.CustomText = x => "custom";
             Assert.Equal("custom", a.Text);
+            var values = Create(new Adapter(), new object[] { new { Name = "N", Children = new List<int> { 1, 2 } } });
+            Assert.Equal(2, values.RootNode.ChildNodes[0].ChildNodes.Count);
         }
 
         [Fact]
