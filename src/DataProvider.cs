@@ -85,7 +85,7 @@ namespace DevExpress.Xpf.Controls.Internal {
         public abstract IEnumerable<object> GetChildren(object item);
 
         public void Destroy() {
-            SourceList.ListChanged -= OnOriginListChanged;
+            DetachSourceListChanged();
         }
     }
 
