@@ -161,9 +161,9 @@ namespace DevExpress.Xpf.Controls.Internal {
         }
 
         static Func<object, object> GetSelfReferenceAccessor(IEnumerable<object> source, string keyMemberPath, string parentMemberPath) {
-            // ToDictionary throws on duplicate keys; an item with no key value uses itself as the
+            // With duplicate keys the first item wins; an item with no key value uses itself as the
             // key.
-            var keysMap = source.Select(x => Tuple.Create(GetKey(x, keyMemberPath), x)).ToDictionary(x => x.Item1, x => x.Item2);
+            var keysMap = source.Select(x => Tuple.Create(GetKey(x, keyMemberPath), x)).GroupBy(x => x.Item1).ToDictionary(x => x.Key, x => x.First().Item2);
             return (item) => GetParentKey(item, parentMemberPath).With(x => keysMap.GetValueOrDefault(x));
         }
 
