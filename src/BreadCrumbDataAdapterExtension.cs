@@ -23,9 +23,9 @@ namespace DevExpress.Xpf.Controls.Internal {
             return GetMemberValue(item, dataAdapter.DisplayMember, value => value?.ToString());
         }
 
-        public static bool? HasChildren(this IBreadcrumbDataAdapter dataProvider, object item) {
+        public static bool? HasChildren(this IBreadcrumbDataAdapter dataAdapter, object item) {
             // Null when the member is missing or is not a bool.
-            return GetMemberValue(item, dataProvider.HasChildMember, value => value as bool?);
+            return GetMemberValue(item, dataAdapter.HasChildMember, value => value as bool?);
         }
 
         static T GetMemberValue<T>(object item, string memberPath, Func<object, T> getValue) {
