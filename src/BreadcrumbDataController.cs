@@ -33,7 +33,7 @@ namespace DevExpress.Xpf.Controls.Internal {
         const int DataRefreshActionIndex = 2;
 
         IEnumerable<object> source;
-        string emptyItemText;
+        string emptySelectionText;
 
         public IBreadcrumbDataAdapter DataAdapter {
             get;
@@ -74,9 +74,9 @@ namespace DevExpress.Xpf.Controls.Internal {
         }
 
         public string EmptySelectionText {
-            get { return emptyItemText; }
+            get { return emptySelectionText; }
             set {
-                SetPropertyHelper.Set(ref emptyItemText, value, OnEmptyItemTextChanged);
+                SetPropertyHelper.Set(ref emptySelectionText, value, OnEmptySelectionTextChanged);
             }
         }
 
@@ -103,7 +103,7 @@ namespace DevExpress.Xpf.Controls.Internal {
             }, SourceChangedActionIndex);
         }
 
-        void OnEmptyItemTextChanged() {
+        void OnEmptySelectionTextChanged() {
             if(!IsEmptySelection)
                 return;
 
