@@ -416,7 +416,7 @@ namespace DevExpress.Xpf.Controls.Internal {
 
             public ActionsLocker(int capacity) {
                 Actions = new List<Action>(capacity);
-                ResetAction(capacity);
+                ResetActions(capacity);
                 lockCount = 0;
             }
             public void Lock() {
@@ -440,10 +440,10 @@ namespace DevExpress.Xpf.Controls.Internal {
                 // Each slot action rebuilds the whole tree, so running one covers the others;
                 // lower indexes take precedence.
                 Actions.FirstOrDefault(x => x != null)?.Invoke();
-                ResetAction(Actions.Count);
+                ResetActions(Actions.Count);
             }
 
-            void ResetAction(int capacity) {
+            void ResetActions(int capacity) {
                 Actions.Clear();
                 for(var i = 0; i < capacity; i++) {
                     Actions.Add(null);
