@@ -225,13 +225,9 @@ namespace DevExpress.Xpf.Controls.Internal {
                 NavigatedNode = node;
             }
 
-
-            Func<BreadcrumbNode, bool> condition = node =>
-                node.Text.StartsWith(filtrationString, StringComparison.InvariantCultureIgnoreCase);
-
             // Null when no parent node was resolved.
             return NavigatedNode?.ChildNodes
-                .Where(x => condition(x))
+                .Where(x => x.Text.StartsWith(filtrationString, StringComparison.InvariantCultureIgnoreCase))
                 .Select(x => ConvertToPathNode(x, separator))
                 .ToReadOnlyCollection();
         }
