@@ -163,7 +163,7 @@ namespace DevExpress.Xpf.Controls.Internal {
         static Func<object, object> GetSelfReferenceAccessor(IEnumerable<object> source, string keyMemberPath, string parentMemberPath) {
             // With duplicate keys the first item wins; an item with no key value uses itself as the
             // key.
-            var keysMap = source.Select(x => Tuple.Create(GetKey(x, keyMemberPath), x)).GroupBy(x => x.Item1).ToDictionary(x => x.Key, x => x.First().Item2);
+            var keysMap = source.GroupBy(x => GetKey(x, keyMemberPath)).ToDictionary(x => x.Key, x => x.First());
             return (item) => GetParentKey(item, parentMemberPath).With(x => keysMap.GetValueOrDefault(x));
         }
 
